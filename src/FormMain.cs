@@ -289,14 +289,18 @@ namespace CertificateUpdater
 
 		private void CollectMcAfeeInfo()
 		{
+			CollectDirectoryInfo(_updaterCommand.GetMcAfeeFolder());
+		}
+
+		private void CollectDirectoryInfo(string folder)
+		{
 			try
 			{
-				string mcAfeeFolder = _updaterCommand.GetMcAfeeFolder();
 				// Throws if the folder is missing. The exception is caught and logged.
-				var entries = Directory.EnumerateFileSystemEntries(mcAfeeFolder);
+				var entries = Directory.EnumerateFileSystemEntries(folder);
 
 				StringBuilder logMessage = new StringBuilder();
-				logMessage.AppendLine(@"dir " + mcAfeeFolder);
+				logMessage.AppendLine(@"dir " + folder);
 				foreach (string drive in entries)
 				{
 					logMessage.AppendLine(drive ?? string.Empty);
@@ -313,6 +317,8 @@ namespace CertificateUpdater
 
 		private void CollectInstrumentInfo()
 		{
+			CollectDirectoryInfo(AQUIOS_CL_WORKING_DIRECTORY);
+			CollectDirectoryInfo(VICELL_BLU_WORKING_DIRECTORY);
 		}
 
 		private bool IsExecutiveFileExists(string fileFullPath)
