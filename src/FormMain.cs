@@ -65,7 +65,7 @@ namespace CertificateUpdater
 		static public void LogMessage(string message)
 		{
 			// Writes to the file at once, unlike UpdaterCommand.LogMessage, which holds text until
-			// finalization. It throws if the file cannot be written.
+			// FlushLogMessage. It throws if the file cannot be written.
 			File.AppendAllText(UpdaterCommand.LogFile, message);
 		}
 
@@ -181,7 +181,9 @@ namespace CertificateUpdater
 		private void ShowFinishDialog()
 		{
 			// Close is queued only after the modal box is dismissed, so the form stays open until
-			// the user clicks OK.
+			// the user clicks OK. UpdaterCommand's lines are written first, so the log is whole while
+			// the dialog shows.
+			_updaterCommand.FlushLogMessage();
 			Invoke(new MethodInvoker(() =>
 			{
 				ProgressBarFinish();
@@ -198,6 +200,7 @@ namespace CertificateUpdater
 
 		private void ShowErrorDialog(string logFile)
 		{
+			_updaterCommand.FlushLogMessage();
 			Invoke(new MethodInvoker(() =>
 			{
 				ProgressBarFinish();

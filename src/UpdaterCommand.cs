@@ -60,8 +60,15 @@ namespace CertificateUpdater
 
 		~UpdaterCommand()
 		{
-			// Buffered messages reach the log file only when this finalizer runs.
-			FlushLogMessage();
+			// Messages still buffered reach the log file when this finalizer runs. An exception
+			// thrown here would end the process.
+			try
+			{
+				FlushLogMessage();
+			}
+			catch (IOException)
+			{
+			}
 		}
 
 		private string GetPassword()
@@ -103,9 +110,10 @@ namespace CertificateUpdater
 			_logMessageStringBuilder.AppendLine(message);
 		}
 
-		private void FlushLogMessage()
+		public void FlushLogMessage()
 		{
 			File.AppendAllText(LogFile, _logMessageStringBuilder.ToString());
+			_logMessageStringBuilder.Clear();
 		}
 
 		public static bool IsAdministrator()
@@ -119,7 +127,7 @@ namespace CertificateUpdater
 		{
 			try
 			{
-				Process process = new Process
+				using (Process process = new Process
 				{
 					StartInfo =
 					{
@@ -129,19 +137,20 @@ namespace CertificateUpdater
 						UseShellExecute = false, CreateNoWindow = false,
 						WorkingDirectory = workingDirectory
 					}
-				};
+				})
+				{
+					process.OutputDataReceived += Process_OutputDataReceived;
+					process.ErrorDataReceived += Process_ErrorDataReceived;
 
-				process.OutputDataReceived += Process_OutputDataReceived;
-				process.ErrorDataReceived += Process_ErrorDataReceived;
+					process.Start();
+					process.BeginOutputReadLine();
+					process.BeginErrorReadLine();
+					// With no timeout this blocks until the tool exits. The parameterless overload
+					// also waits for the redirected streams to drain, so the output is complete.
+					process.WaitForExit();
 
-				process.Start();
-				process.BeginOutputReadLine();
-				process.BeginErrorReadLine();
-				// With no timeout this blocks until the tool exits. The parameterless overload
-				// also waits for the redirected streams to drain, so the output is complete.
-				process.WaitForExit();
-
-				return _outputStringBuilder.ToString();
+					return _outputStringBuilder.ToString();
+				}
 			}
 			catch (Exception e)
 			{

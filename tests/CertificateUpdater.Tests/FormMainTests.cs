@@ -86,7 +86,7 @@ namespace CertificateUpdater.Tests
 			thread.Start();
 			Assert.True(thread.Join(TimeSpan.FromMinutes(1)), "FormMain did not close");
 
-			// UpdaterCommand's lines reach the log when it is finalized.
+			// Whatever UpdaterCommand still holds reaches the log when it is finalized.
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
 			string log;
