@@ -304,9 +304,9 @@ namespace CertificateUpdater
 
 				StringBuilder logMessage = new StringBuilder();
 				logMessage.AppendLine(@"dir " + folder);
-				foreach (string drive in entries)
+				foreach (string entry in entries)
 				{
-					logMessage.AppendLine(drive ?? string.Empty);
+					logMessage.AppendLine(entry ?? string.Empty);
 				}
 				logMessage.AppendLine();
 
