@@ -104,8 +104,7 @@ namespace CertificateUpdater
 			{
 				// Runs on a thread-pool thread, so the dialogs marshal back to the UI thread with
 				// Invoke.
-				bool ret = _updaterCommand.Run(uninstallUsingWmic);
-				if (ret)
+				if (_updaterCommand.Run(uninstallUsingWmic))
 				{
 					ShowFinishDialog();
 				}
@@ -279,15 +278,13 @@ namespace CertificateUpdater
 
 		private bool CheckMcAfeeInstalled()
 		{
-			bool ret1 = IsRegistryLocalMachineSubKeyExists(@"Software\McAfee");
+			IsRegistryLocalMachineSubKeyExists(@"Software\McAfee");
 
 			string mcAfeeFolder = _updaterCommand.GetMcAfeeFolder();
 			string file = @"sadmin.exe";
 			// Only the presence of sadmin.exe decides the result. The registry check is just
 			// logged.
-			bool ret2 = File.Exists(Path.Combine(mcAfeeFolder, file));
-
-			return ret2;
+			return File.Exists(Path.Combine(mcAfeeFolder, file));
 		}
 
 		private void CollectMcAfeeInfo()
@@ -355,9 +352,7 @@ namespace CertificateUpdater
 			{
 				bool ret1 = IsRegistryLocalMachineSubKeyExists(AQUIOS_CL_REGISTRY_KEY);
 				bool ret2 = IsExecutiveFileExists(Path.Combine(AQUIOS_CL_WORKING_DIRECTORY, AQUIOS_CL_EXECUTIVE_FILE));
-				var ret = ret1 || ret2;
-
-				return ret;
+				return ret1 || ret2;
 			}
 			catch (Exception e)
 			{
@@ -374,9 +369,7 @@ namespace CertificateUpdater
 			{
 				bool ret1 = IsRegistryLocalMachineSubKeyExists(VICELL_BLU_REGISTRY_KEY);
 				bool ret2 = IsExecutiveFileExists(Path.Combine(VICELL_BLU_WORKING_DIRECTORY, VICELL_BLU_EXECUTIVE_FILE));
-				var ret = ret1 || ret2;
-
-				return ret;
+				return ret1 || ret2;
 			}
 			catch (Exception e)
 			{

@@ -28,10 +28,8 @@ namespace CertificateUpdater
 		public bool Run(bool uninstallUsingWmic)
 		{
 			//ex.  >sadmin.exe cert add -u C:\Program Files\McAfee\Solidcore\Certificates\2cc6adfd16e3c0a175f3eca65478b5bfb565ce4fc782221ee4715b20505e96c2.cer 
-			const string certName = CERT_NAME;
-
 			byte[] bytes = ReadEmbeddedResource("cert.cer");
-			string destinationCertificateFile = Path.Combine(GetCertStoreFolder(), $"{certName}.cer");
+			string destinationCertificateFile = Path.Combine(GetCertStoreFolder(), $"{CERT_NAME}.cer");
 			// Overwrites any existing file of the same name. Writing under Program Files needs the
 			// elevation done in Main.
 			File.WriteAllBytes(destinationCertificateFile, bytes);
@@ -132,7 +130,7 @@ namespace CertificateUpdater
 					StartInfo =
 					{
 						FileName = file,
-						Arguments = $"{arguments}",
+						Arguments = arguments,
 						RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
 						UseShellExecute = false, CreateNoWindow = false,
 						WorkingDirectory = workingDirectory
