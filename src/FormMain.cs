@@ -173,8 +173,7 @@ namespace CertificateUpdater
 			//Stop the animation.
 			//Display like constant rate progress. 
 			progressBarMain.Style = ProgressBarStyle.Continuous;
-			// A value of 100 fills the bar only while Maximum keeps its default of 100.
-			progressBarMain.Value = 100;
+			progressBarMain.Value = progressBarMain.Maximum;
 		}
 
 		private void ShowFinishDialog()
