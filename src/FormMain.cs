@@ -36,7 +36,7 @@ namespace CertificateUpdater
 		private readonly UpdaterCommand _updaterCommand = new UpdaterCommand();
 
 		/// <summary>
-		/// Main form contractor
+		/// Main form constructor
 		/// </summary>
 		public FormMain()
 		{
