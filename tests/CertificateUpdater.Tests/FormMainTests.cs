@@ -86,9 +86,6 @@ namespace CertificateUpdater.Tests
 			thread.Start();
 			Assert.True(thread.Join(TimeSpan.FromMinutes(1)), "FormMain did not close");
 
-			// Whatever UpdaterCommand still holds reaches the log when it is finalized.
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 			string log;
 			using (var reader = new StreamReader(UpdaterCommand.LogFile))
 			{
